@@ -76,6 +76,11 @@ namespace XpsAnalyser
                 System.Windows.Forms.MessageBox.Show("XPS ファイルを選択してください。", "警告", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning);
                 return;
             }
+            if (FIsXpsPath == string.Empty)
+            {
+                System.Windows.Forms.MessageBox.Show("IsXps.exe が見つかりません。Windows SDK をインストールしてください。", "警告", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning);
+                return;
+            }
 
             string strArg = " /f=\"" + FXpsFileName + "\" /logger=file /logfile=" + LOG_FILE;
             Process p = Process.Start(FIsXpsPath, strArg);
@@ -577,6 +582,11 @@ namespace XpsAnalyser
                 return isXpsPath;
 
             string[] verNames = keySoftware.GetSubKeyNames();
+            if (verNames.Length == 0)
+            {
+                keySoftware.Close();
+                return isXpsPath;
+            }
             string verPath = swPath + @"\" + verNames[verNames.Length - 1] + @"\VistaClientSDKTools";
             RegistryKey keyVer = Registry.CurrentUser.OpenSubKey(verPath);
             if (keyVer != null)
