@@ -710,8 +710,8 @@ namespace XpsAnalyser
 
         private void ShowDocumentInfo(XpsDocument xpsDocument)
         {
-            string[] Uri = xpsDocument.Uri.Segments;
-            string fileName = Uri[Uri.Length - 1];
+            string[] segments = xpsDocument.Uri.Segments;
+            string fileName = segments[segments.Length - 1];
 
             // 見出し作成
             TreeViewItem rootItem = new TreeViewItem();
@@ -733,9 +733,9 @@ namespace XpsAnalyser
             rootItem.Items.Add(itemDocInfo);
 
             // Thumbnail を求める
-            bool B = xpsDocument.Thumbnail != null;
+            bool existThumbnail = xpsDocument.Thumbnail != null;
             itemDocInfo = new TreeViewItem();
-            if (B)
+            if (existThumbnail)
             {
                 itemDocInfo.Header = string.Format("Thumbnail: {0}", xpsDocument.Thumbnail.Uri);
                 itemDocInfo.Tag = xpsDocument.Thumbnail;
