@@ -237,7 +237,6 @@ namespace XpsAnalyser
             pageItem.Items.Add(itemResources);
 
             // ページ リソースのキー、値 をツリーに登録
-            ResourceDictionary resourceDictionary = fixedPage.Resources;
             foreach (System.Collections.DictionaryEntry de in fixedPage.Resources)
             {
                 TreeViewItem ptResDic = new TreeViewItem();
@@ -546,10 +545,8 @@ namespace XpsAnalyser
             GlyphRun glyphRun = glyphs.ToGlyphRun();
             GlyphTypeface glyphTypeface = glyphRun.GlyphTypeface;
 
-            IDictionary<CultureInfo, string> names = glyphTypeface.FamilyNames;
-
             string fontFamilyName = string.Empty;
-            foreach (KeyValuePair<System.Globalization.CultureInfo, string> pair in glyphTypeface.FamilyNames)
+            foreach (KeyValuePair<CultureInfo, string> pair in glyphTypeface.FamilyNames)
                 fontFamilyName = pair.Value;
             return fontFamilyName;
         }
@@ -562,10 +559,8 @@ namespace XpsAnalyser
             GlyphRun glyphRun = glyphs.ToGlyphRun();
             GlyphTypeface glyphTypeface = glyphRun.GlyphTypeface;
 
-            IDictionary<CultureInfo, string> names = glyphTypeface.FaceNames;
-
             string fontFaceName = string.Empty;
-            foreach (KeyValuePair<System.Globalization.CultureInfo, string> pair in glyphTypeface.FaceNames)
+            foreach (KeyValuePair<CultureInfo, string> pair in glyphTypeface.FaceNames)
                 fontFaceName = pair.Value;
             return fontFaceName;
         }
